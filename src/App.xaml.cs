@@ -100,7 +100,7 @@ namespace Calralio
             RenderGuard.Init();
             if (RenderGuard.PreviousDied()) { RenderGuard.ReportPrevious(); }
             RenderGuard.Mark();
-            var autostart = e.Args.Contains("--autostart");
+            var autostart = e.Args.Contains(Autostart.Argument);
 
             window = NewWindow();
             RenderGuard.Watch(window);

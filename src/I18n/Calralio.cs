@@ -28,6 +28,9 @@ using Microsoft.Win32;
 
 namespace Calralio.I18n
 {
+    /// <summary>界面语言。</summary>
+    public enum Lang { Zh, ZhHant, En, Ja }
+
     /// <summary>翻译查表入口。</summary>
     public static class L
     {
@@ -73,7 +76,7 @@ namespace Calralio.I18n
         /// Tag/label pairs for a language picker; each tag is a value Apply accepts, and "system"
         /// has no label here and reaches Apply's default branch.
         /// </summary>
-        public static readonly (string tag, string label)[] Choices =
+        public static readonly (string Code, string Name)[] Choices =
         {
             ("system", null),
             ("zh", "简体中文"),

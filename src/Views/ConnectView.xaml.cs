@@ -403,13 +403,13 @@ public partial class ConnectView : UserControl, IPage
         shownNodes = signature;
 
         NodeGrid.Children.Clear();
-        // A selection missing from the list falls back to "", which marks the automatic row as
+        // A selection missing from the list falls back to Auto, which marks the automatic row as
         // selected.
-        var sel = list.Selected ?? "";
-        if (!nodes.Any(n => n.Tag == sel)) sel = "";
-        // The automatic row uses tag "" and a null region, which NodeRow draws with a bolt badge
+        var sel = list.Selected ?? Auto;
+        if (!nodes.Any(n => n.Tag == sel)) sel = Auto;
+        // The automatic row uses tag Auto and a null region, which NodeRow draws with a bolt badge
         // instead of a flag.
-        NodeGrid.Children.Add(NodeRow("", L.T("自动选择"),
+        NodeGrid.Children.Add(NodeRow(Auto, L.T("自动选择"),
             AutoSubtitle(list, nodes), null, AutoLatency(list, nodes), sel));
         foreach (var n in nodes)
         {
@@ -546,7 +546,7 @@ public partial class ConnectView : UserControl, IPage
         };
         // A label equal to the translated timeout text is colored Danger.
         ms.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty,
-            latency == L.T("超时") ? "Danger" : latency == "…" ? "Faint" : "Good");
+            latency == L.T("超时") ? "Danger" : latency == L.T("测试中") ? "Faint" : "Good");
         Grid.SetColumn(ms, 2);
         grid.Children.Add(ms);
 
