@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Calralio")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d9f1ac39b150a314f4a6ee0f2da8dfd8f4772980")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+73d17b14cd8627518292eb2b0eadabadceda52a6")]
 [assembly: System.Reflection.AssemblyProductAttribute("Calralio")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Calralio")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
