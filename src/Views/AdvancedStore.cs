@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Calralio.I18n;
 using Calralio.Controls;
-using Calralio.Rendering;
 
 namespace Calralio.Views {
     static class AdvancedStore {

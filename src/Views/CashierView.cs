@@ -28,7 +28,7 @@ namespace Calralio.Views
         private int tries;
         private readonly DispatcherTimer poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
 
-        public CashierView(MainWindow shell, string tradeNo, long method, bool autoPay)
+        public CashierView(MainWindow shell, string tradeNo, long method = -1, bool autoPay = true)
             : base(shell, L.T("支付订单"), L.T("完成付款后会自动更新套餐与节点"))
         {
             this.tradeNo = tradeNo;

@@ -7,7 +7,6 @@ using System.Windows.Media;
 using Calralio.Controls;
 using Calralio.Core;
 using Calralio.I18n;
-using Calralio.Services;
 
 namespace Calralio.Views;
 

@@ -203,7 +203,7 @@ namespace Calralio.Views
         private void Theme_Click(object sender, RoutedEventArgs e)
         {
             shell.ShowDialog(new ChoiceDialog(shell, L.T("外观"),
-                new[] { ("system", L.T("跟随系统"), null), ("light", L.T("浅色"), null), ("dark", L.T("深色"), null) },
+                new[] { ("system", L.T("跟随系统"), (string)null), ("light", L.T("浅色"), null), ("dark", L.T("深色"), null) },
                 S.Theme, v => { S.Theme = v; Save(); shell.ApplyTheme(); }));
         }
 
