@@ -3,9 +3,9 @@
  * pages, a dialog overlay and a toast. It owns the state the views read (core client, settings,
  * account, nodes, status) and runs every job they hand back: sign-in, connecting with the TUN
  * elevation and the other-proxy check, node and mode choices, a small keyed cache for page data,
- * updates, support and the proxy-environment banner. A 2-second poll keeps status, rates and
- * nodes current; account, pending order and notices are reloaded once a minute. Closing hides to
- * the tray or exits, as the user chose the first time.
+ * updates, the support chat panel and the proxy-environment banner. A 2-second poll keeps status,
+ * rates and nodes current; account, pending order and notices are reloaded once a minute. Closing
+ * hides to the tray or exits, as the user chose the first time.
  */
 using System;
 using System.Collections.Generic;
@@ -23,6 +23,8 @@ using System.Windows.Threading;
 using Calralio.Core;
 using Calralio.I18n;
 using Calralio.Views;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace Calralio
 {
@@ -76,6 +78,11 @@ namespace Calralio
         private Traffic lastTraffic;
         private DateTime lastTrafficAt;
         private LogWindow logs;
+        private WebView2 supportWeb;
+        /// <summary>The loader folder can be set once per process, before the first WebView2.</summary>
+        private static bool loaderSet;
+        /// <summary>Seconds the PC clock may be off before a failed support page is put down to it.</summary>
+        private const long ClockSkewLimit = 300;
 
         public MainWindow()
         {
@@ -673,12 +680,115 @@ namespace Calralio
 
         public async void OpenSupport()
         {
-            string url = null;
-            try { url = (await Core.SupportOpenAsync())?.Url; }
+            SupportCache entry = null;
+            try
+            {
+                var o = await Core.SupportOpenAsync();
+                if (!string.IsNullOrEmpty(o?.Url)) entry = new SupportCache { Url = o.Url, Key = o.Key, Hosts = o.Hosts, Pins = o.Pins };
+            }
             catch (Exception e) { GuiLog.Warn("读取客服入口失败：" + e.Message); }
-            if (string.IsNullOrEmpty(url)) url = SupportCache.Load(TenantId)?.Url;
-            OpenUrl(url);
+            entry ??= SupportCache.Load(TenantId);
+            if (entry == null) ShowToast(L.T("当前服务商尚未启用在线客服。需要跟进的问题，可以提交工单。"));
+            else if (Chatwoot.IsWidget(entry.Url)) await OpenChatAsync(entry);
+            else OpenUrl(entry.Url);
         }
+
+        /// <summary>
+        /// The Chatwoot widget in the support panel: only the entry's hosts load inside, a bad certificate
+        /// passes only with a pinned key, and the widget's token is kept so the conversation goes on.
+        /// </summary>
+        private async Task OpenChatAsync(SupportCache entry)
+        {
+            CloseSupport();
+            var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Calralio", TenantId);
+            var profileDir = Path.Combine(dataDir, "support");
+            var key = string.IsNullOrEmpty(entry.Key) ? entry.Url : entry.Key;
+            var hosts = new HashSet<string>(entry.Hosts ?? new string[0], StringComparer.OrdinalIgnoreCase);
+            if (Uri.TryCreate(entry.Url, UriKind.Absolute, out var start)) hosts.Add(start.Host);
+            bool Inside(string uri) => Uri.TryCreate(uri, UriKind.Absolute, out var u) && hosts.Contains(u.Host);
+            var web = supportWeb = new WebView2();
+            SupportHost.Content = web;
+            SupportTitle.Text = L.T("在线客服");
+            SupportClose.ToolTip = L.T("关闭");
+            SupportText.Text = L.T("正在连接客服…");
+            SupportText.Visibility = Visibility.Visible;
+            SupportPanel.Visibility = Visibility.Visible;
+            try
+            {
+                var loader = loaderSet ? null : EmbeddedLibs.LoaderFolder(dataDir);
+                if (loader != null) CoreWebView2Environment.SetLoaderDllFolderPath(loader);
+                loaderSet = true;
+                await web.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, profileDir));
+                if (web != supportWeb) return;
+                var cw = web.CoreWebView2;
+                cw.NavigationStarting += (_, e) =>
+                {
+                    if (Inside(e.Uri)) return;
+                    e.Cancel = true;
+                    OpenUrl(e.Uri);
+                };
+                cw.NewWindowRequested += (_, e) =>
+                {
+                    e.Handled = true;
+                    if (Inside(e.Uri)) cw.Navigate(e.Uri); else OpenUrl(e.Uri);
+                };
+                cw.ServerCertificateErrorDetected += (_, e) =>
+                {
+                    bool pinned;
+                    try { pinned = SpkiPin.Matches(e.ServerCertificate.ToX509Certificate2().RawData, entry.Pins); }
+                    catch (Exception) { pinned = false; }
+                    e.Action = pinned ? CoreWebView2ServerCertificateErrorAction.AlwaysAllow : CoreWebView2ServerCertificateErrorAction.Cancel;
+                };
+                cw.NavigationCompleted += (_, e) =>
+                {
+                    // A navigation held back above ends as cancelled; the widget stays.
+                    if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
+                    web.Visibility = e.IsSuccess ? Visibility.Visible : Visibility.Collapsed;
+                    SupportText.Visibility = e.IsSuccess ? Visibility.Collapsed : Visibility.Visible;
+                    if (!e.IsSuccess)
+                        SupportText.Text = Math.Abs(Status?.ClockSkew ?? 0) > ClockSkewLimit
+                            ? L.T("系统时间不对，客服页面打不开。请在 Windows 设置 → 时间和语言 → 日期和时间里打开「自动设置时间」，然后重新打开")
+                            : L.T("客服页面加载失败，请检查网络后重新打开");
+                };
+                cw.WebMessageReceived += (_, e) =>
+                {
+                    string data;
+                    try { data = e.TryGetWebMessageAsString(); }
+                    catch (ArgumentException) { return; }
+                    var token = Chatwoot.LoadedToken(data);
+                    if (token != null)
+                    {
+                        Chatwoot.SaveToken(profileDir, key, token);
+                        var script = Chatwoot.SetUserScript(Account);
+                        if (script != null) _ = cw.ExecuteScriptAsync(script);
+                    }
+                    // Disposed after the handler returns, not inside the control's own event.
+                    if (Chatwoot.IsCloseRequest(data)) Dispatcher.BeginInvoke(new Action(CloseSupport));
+                };
+                await cw.AddScriptToExecuteOnDocumentCreatedAsync(Chatwoot.BridgeScript);
+                cw.Navigate(Chatwoot.WithConversation(entry.Url, Chatwoot.SavedToken(profileDir, key)));
+            }
+            catch (Exception e)
+            {
+                // Without the WebView2 runtime the browser still has the chat.
+                GuiLog.Warn("打开客服面板失败：" + e.Message);
+                if (web != supportWeb) return;
+                CloseSupport();
+                OpenUrl(entry.Url);
+            }
+        }
+
+        private void CloseSupport()
+        {
+            SupportPanel.Visibility = Visibility.Collapsed;
+            SupportHost.Content = null;
+            supportWeb?.Dispose();
+            supportWeb = null;
+        }
+
+        private void SupportClose_Click(object sender, RoutedEventArgs e) => CloseSupport();
+
+        private void SupportBackdrop_MouseDown(object sender, MouseButtonEventArgs e) => CloseSupport();
 
         public void ApplyTheme() => ThemeManager.Apply(Settings.Theme, Settings.BrandColor);
 
