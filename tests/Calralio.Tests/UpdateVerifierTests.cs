@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Calralio.Tests
 {
+    [Collection("L")]
     public class UpdateVerifierTests
     {
         public UpdateVerifierTests() { L.Apply("zh"); }
