@@ -628,7 +628,7 @@ namespace Calralio
             ProxyEnvBusy = true;
             RefreshPage();
             var app = Hello?.AppName ?? Title;
-            var backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Calralio", TenantId, "backup");
+            var backups = Path.Combine(DataDir, "backup");
             try
             {
                 var r = await Task.Run(() => ProxyEnv.Clear(found, app, DateTime.Now, backups));
@@ -700,8 +700,7 @@ namespace Calralio
         private async Task OpenChatAsync(SupportCache entry)
         {
             CloseSupport();
-            var dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Calralio", TenantId);
-            var profileDir = Path.Combine(dataDir, "support");
+            var profileDir = Path.Combine(DataDir, "support");
             var key = string.IsNullOrEmpty(entry.Key) ? entry.Url : entry.Key;
             var hosts = new HashSet<string>(entry.Hosts ?? new string[0], StringComparer.OrdinalIgnoreCase);
             if (Uri.TryCreate(entry.Url, UriKind.Absolute, out var start)) hosts.Add(start.Host);
@@ -715,7 +714,7 @@ namespace Calralio
             SupportPanel.Visibility = Visibility.Visible;
             try
             {
-                var loader = loaderSet ? null : EmbeddedLibs.LoaderFolder(dataDir);
+                var loader = loaderSet ? null : EmbeddedLibs.LoaderFolder(DataDir);
                 if (loader != null) CoreWebView2Environment.SetLoaderDllFolderPath(loader);
                 loaderSet = true;
                 await web.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, profileDir));
@@ -789,6 +788,9 @@ namespace Calralio
         private void SupportClose_Click(object sender, RoutedEventArgs e) => CloseSupport();
 
         private void SupportBackdrop_MouseDown(object sender, MouseButtonEventArgs e) => CloseSupport();
+
+        /// <summary>This tenant's folder under the local application data, as GuiSettings and GuiLog use.</summary>
+        private string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Calralio", TenantId);
 
         public void ApplyTheme() => ThemeManager.Apply(Settings.Theme, Settings.BrandColor);
 
