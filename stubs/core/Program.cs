@@ -3,8 +3,10 @@
  * that the client starts with "-parent <pid> -user <sid>" (CoreProcess.StartAsync) and drives over
  * the named pipe calralio-core-<tenant>-<sid> (CoreClient in src/Core/Bridge.cs). It is not that
  * core and proxies nothing: it answers the paths CoreClient calls, one HTTP/1.1 request per
- * connection, and keeps accounts and sign-in, preferences, the connection state, logs, tickets,
- * orders, invite data, advanced settings and rules in memory for the run. Nodes, plans, payment
+ * connection. Accounts (with their orders, tickets, balance and invite data), the signed-in account
+ * and the node and mode choice are saved in state.json beside the exe after each request that may
+ * change them, and read back at start, so a restarted core answers as before; the connection
+ * state, logs, advanced settings and rules are kept in memory for the run. Nodes, plans, payment
  * methods and notices come from data.json beside the exe. It is a stand-in for billing too:
  * payment never completes and gift cards are refused, so no account gets a plan, and an account
  * without a plan cannot connect. It exits on POST /v1/quit and when the parent process is gone.
@@ -35,15 +37,23 @@ namespace Calralio.CoreStub
 
     class Reply { public int Code = 200; public string Type = "application/json"; public byte[] Body; }
 
-    /// <summary>One registered account, kept for the run.</summary>
-    class Member
+    /// <summary>One registered account, kept in the state file.</summary>
+    [DataContract] class Member
     {
-        public string Email, Password, InviteCode;
-        public long Balance, Commission, Registered;
+        [DataMember(Name = "email")] public string Email;              [DataMember(Name = "password")] public string Password;
+        [DataMember(Name = "invite_code")] public string InviteCode;   [DataMember(Name = "balance")] public long Balance;
+        [DataMember(Name = "commission")] public long Commission;      [DataMember(Name = "registered")] public long Registered;
         /// <summary>Only a paid order would set it, and the stand-in completes no payment.</summary>
-        public StorePlan Plan = null;
-        public readonly List<Order> Orders = new List<Order>();
-        public readonly List<Ticket> Tickets = new List<Ticket>();
+        [DataMember(Name = "plan")] public StorePlan Plan = null;
+        [DataMember(Name = "orders")] public List<Order> Orders = new List<Order>();
+        [DataMember(Name = "tickets")] public List<Ticket> Tickets = new List<Ticket>();
+    }
+
+    /// <summary>What outlives a restart: the accounts, who is signed in, and the node and mode choice.</summary>
+    [DataContract] class Saved
+    {
+        [DataMember(Name = "members")] public Member[] Members;    [DataMember(Name = "session")] public string Session;
+        [DataMember(Name = "selected")] public string Selected;    [DataMember(Name = "mode")] public string Mode;
     }
 
     static class Program
@@ -86,6 +96,7 @@ namespace Calralio.CoreStub
                 // As CoreProcess.ReadTenantId reads it when the exe carries no tenant resource.
                 tenant = Read<TenantId>(File.ReadAllBytes("tenant.windows.json")).Value;
                 data = LoadData();
+                Load();
             }
             catch (Exception e)
             {
@@ -108,6 +119,22 @@ namespace Calralio.CoreStub
                 ThreadPool.QueueUserWorkItem(_ => Serve(served));
             }
         }
+
+        static readonly string StatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state.json");
+
+        /// <summary>Reads the state file that an earlier run left; without one the stand-in starts afresh.</summary>
+        static void Load()
+        {
+            if (!File.Exists(StatePath)) return;
+            var saved = Read<Saved>(File.ReadAllBytes(StatePath));
+            foreach (var m in saved.Members ?? new Member[0]) members[m.Email] = m;
+            if (saved.Session != null) members.TryGetValue(saved.Session, out session);
+            selected = saved.Selected ?? "";
+            mode = saved.Mode ?? mode;
+        }
+
+        static void Save() => File.WriteAllBytes(StatePath, Json(new Saved { Members = members.Values.ToArray(),
+            Session = session?.Email, Selected = selected, Mode = mode }));
 
         static Data LoadData() => Read<Data>(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json")));
 
@@ -198,7 +225,9 @@ namespace Calralio.CoreStub
                 if (verbose) Log(5, method + " " + path);
                 try
                 {
-                    return Route(method + " " + path, query, body);
+                    var reply = Route(method + " " + path, query, body);
+                    if (method != "GET") Save();
+                    return reply;
                 }
                 catch (Fail f)
                 {
