@@ -75,6 +75,8 @@ namespace Calralio
         private bool exiting;
         private bool polling;
         private int ticks;
+        /// <summary>Set by the first attach of the process: auto-connect and the silent update check run once.</summary>
+        private static bool started;
         private Traffic lastTraffic;
         private DateTime lastTrafficAt;
         private LogWindow logs;
@@ -119,17 +121,20 @@ namespace Calralio
             if (!string.IsNullOrEmpty(Hello?.ClearedProxy))
                 ShowToast(L.T("检测到失效的系统代理 %s（没有程序在使用），已自动关闭，避免无法上网", Hello.ClearedProxy));
             await LoadInfoAsync();
+            SetStatus(await Core.StatusAsync());
             if (Hello?.LoggedIn != true) ShowAuthView(null);
             else
             {
                 LoadAccount();
                 SetNodes(await Core.NodesAsync());
-                SetStatus(await Core.StatusAsync());
                 Navigate("connect");
                 LoadExtras();
             }
             ScanMachine();
             poll.Start();
+            // A language switch attaches a new window; the start-up actions ran with the first.
+            if (started) return;
+            started = true;
             if (Hello?.LoggedIn == true && !Connected && (autostart || Settings.AutoConnect)) await ToggleConnectAsync();
             _ = CheckUpdateAsync(false);
         }
@@ -413,8 +418,10 @@ namespace Calralio
             {
                 await Fetch("orders", TimeSpan.FromMinutes(5), Core.CachedOrdersAsync, Core.OrdersAsync,
                     v => PendingOrder = v?.FirstOrDefault(o => o.Pending));
-                await Fetch("notices", TimeSpan.FromMinutes(5), Core.CachedNoticesAsync, Core.NoticesAsync, v => notices = v);
             }
+            catch (CoreException e) when (e.Kind == "auth") { ShowAuth(); return; }
+            catch (Exception) { }
+            try { await Fetch("notices", TimeSpan.FromMinutes(5), Core.CachedNoticesAsync, Core.NoticesAsync, v => notices = v); }
             catch (CoreException e) when (e.Kind == "auth") { ShowAuth(); return; }
             catch (Exception) { }
             RefreshPage();
@@ -505,12 +512,14 @@ namespace Calralio
             RefreshPage();
         }
 
-        public async Task UpdateNodesAsync()
+        public async Task<bool> UpdateNodesAsync()
         {
-            try { SetNodes(await Core.UpdateNodesAsync()); }
+            var updated = false;
+            try { SetNodes(await Core.UpdateNodesAsync()); updated = true; }
             catch (CoreException e) when (e.Kind == "auth") { ShowAuth(); }
             catch (Exception e) { ShowToast(e.Message); }
             RefreshPage();
+            return updated;
         }
 
         public async Task TestLatencyAsync()
@@ -532,6 +541,8 @@ namespace Calralio
         /// <summary>Connects with the current choice; TUN needs an elevated core, restarted first.</summary>
         private async Task ConnectCoreAsync()
         {
+            // A revived core runs without admin rights: ask the core, not what it said before.
+            if (Settings.Tun) await LoadHelloAsync();
             if (Settings.Tun && Hello?.Elevated != true)
             {
                 ShowToast(L.T("正在请求管理员权限…"));
@@ -540,6 +551,9 @@ namespace Calralio
                 {
                     Settings.Tun = false;
                     Settings.Save(TenantId);
+                    // The old core quit before the prompt; start one with normal rights again.
+                    Core = await CoreProcess.EnsureRunningAsync();
+                    await LoadHelloAsync();
                     throw;
                 }
                 await LoadHelloAsync();
@@ -554,6 +568,7 @@ namespace Calralio
             RefreshPage();
             try { await job(); }
             catch (CoreException e) when (e.Kind == "auth") { ShowAuth(); }
+            catch (Exception e) when (CoreProcess.KeepsDying || CoreProcess.CoreFileMissing) { ShowFatal(e.Message); }
             catch (Exception e) { ShowToast(e.Message); }
             finally
             {
@@ -607,6 +622,7 @@ namespace Calralio
                 }
                 RefreshPage();
             }
+            catch (Exception ex) when (CoreProcess.KeepsDying || CoreProcess.CoreFileMissing) { ShowFatal(ex.Message); }
             catch (Exception) { }
             finally { polling = false; }
         }

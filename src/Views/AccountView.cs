@@ -108,8 +108,7 @@ namespace Calralio.Views
                 L.T("重置后旧的订阅链接立即失效，其他设备上的客户端需要重新导入。本机会自动获取新节点。"), L.T("确认重置"), async () =>
                 {
                     await Guard(shell.Core.ResetSubscriptionAsync);
-                    await shell.UpdateNodesAsync();
-                    shell.ShowToast(L.T("订阅链接已重置，节点已更新"));
+                    if (await shell.UpdateNodesAsync()) shell.ShowToast(L.T("订阅链接已重置，节点已更新"));
                 }));
         }
 

@@ -161,7 +161,7 @@ namespace Calralio.Views {
                     await Shell.Core.CreateTicketAsync(subject.Text, level.SelectedIndex, message.Text);
                     Shell.CloseDialog();
                     Shell.ShowToast(L.T("工单已提交"));
-                    Load();
+                    Load(true);
                 } catch (Exception ex) { Ui.ShowError(error, ex.Message); } finally { busy = false; ok.IsEnabled = true; }
             };
             var buttons = DialogParts.Buttons(cancel, ok);
