@@ -1,11 +1,11 @@
 /*
  * Turns launch-at-login on or off through a value under the current user's Run key, named per
- * tenant, whose data is the quoted path of the running assembly plus the autostart flag. Refresh
+ * tenant, whose data is the quoted path of the running executable plus the autostart flag. Refresh
  * only rewrites a value that already exists, so it never turns the feature on.
  */
 using Microsoft.Win32;
 using System;
-using System.Reflection;
+using System.Diagnostics;
 
 namespace Calralio
 {
@@ -35,7 +35,7 @@ namespace Calralio
         /// Quoted so a path containing spaces stays one argument.
         /// </summary>
         private static string Command =>
-            "\"" + Assembly.GetExecutingAssembly().Location + $"\" {Argument}";
+            "\"" + Process.GetCurrentProcess().MainModule.FileName + $"\" {Argument}";
 
         public static void Set(string tenantId, bool on)
         {

@@ -278,6 +278,7 @@ namespace Calralio.Core
             var resp = await SendRawAsync("GET", "/v1/logs/export", null).ConfigureAwait(false);
             int code;
             var body = Body(resp, out code);
+            if (code != 200) Parse<ErrorBody>(resp);   // throws the core's error
             return Encoding.UTF8.GetString(body);
         }
 

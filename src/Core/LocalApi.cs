@@ -358,7 +358,10 @@ namespace Calralio.Core
                 // than enc.
                 byte[] enc = ProtectedData.Protect(plain, Entropy(tenantId), DataProtectionScope.CurrentUser);
                 // 同值不刷盘
-                if (File.Exists(path) && Equal(ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(tenantId), DataProtectionScope.CurrentUser), plain)) return;
+                byte[] old = null;
+                try { if (File.Exists(path)) old = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(tenantId), DataProtectionScope.CurrentUser); }
+                catch (CryptographicException) { }   // 读不出的旧缓存照样覆盖
+                if (old != null && Equal(old, plain)) return;
                 // The tenant folder is created only when a write is actually needed.
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
                 File.WriteAllBytes(path, enc);

@@ -662,7 +662,7 @@ namespace Calralio.Core
             }
             // IPv6: ::/8 and ff00::/8 are excluded, while ::/0 and 2000::/3 count.
             if (prefixLength == 8 && (top == 0 || top == 255)) return false;
-            return prefixLength < 7 || top != 0xFC;   // fc00::/7 是 ULA
+            return prefixLength < 7 || (top & 0xFE) != 0xFC;   // fc00::/7 是 ULA
         }
 
         private static bool Listening(string server)

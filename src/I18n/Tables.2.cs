@@ -54,7 +54,7 @@ namespace Calralio.I18n
                         .OrderByDescending(k => k.Length)
                         .Select(k => new KeyValuePair<string, Regex>(
                             k,
-                            new Regex("^" + Regex.Escape(k).Replace("%s", "(.+?)").Replace("%d", @"(\d+)") + "$", RegexOptions.Singleline)))
+                            new Regex("^" + Regex.Escape(k).Replace("%s", "(.+?)").Replace("%d", @"(\d+)").Replace("%%", "%") + "$", RegexOptions.Singleline)))
                         .ToList();
                 }
                 return templates;

@@ -25,6 +25,7 @@ namespace Calralio.Views
         private bool paying;
         private bool launched;
         private bool polling;
+        private bool done;
         private int tries;
         private readonly DispatcherTimer poll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
 
@@ -257,6 +258,8 @@ namespace Calralio.Views
 
         private void Done()
         {
+            if (done) return;   // a timer poll and a manual check can both see the payment
+            done = true;
             poll.Stop();
             Shell.Discard("orders");
             Shell.ShowToast(order?.Period == "deposit" ? L.T("充值成功，余额已更新") : L.T("支付成功，正在同步套餐与节点"));

@@ -266,7 +266,7 @@ public class ChainView : SubPage
         var owner = new Dictionary<string, ChainRule>();
         foreach (var r in state.Settings.Chains ?? Array.Empty<ChainRule>())
             if (r.Id != rule.Id) foreach (var t in r.Entries ?? Array.Empty<string>()) owner[t] = r;
-        var picked = new HashSet<string>((rule.Entries ?? Array.Empty<string>()).Where(t => !owner.ContainsKey(t)));
+        var picked = new HashSet<string>((rule.Entries ?? Array.Empty<string>()).Where(t => !owner.ContainsKey(t) && state.Nodes.Contains(t)));
         var free = state.Nodes.Where(t => !owner.ContainsKey(t)).ToList();
         var boundTags = state.Nodes.Where(t => owner.ContainsKey(t)).ToList();
 
@@ -366,6 +366,7 @@ public class ChainView : SubPage
                 Ui.ShowError(error,L.T("请至少选择一个节点"));
                 return;
             }
+            var before = (rule.Exit, rule.Entries, state.Settings.Chains, state.Settings.ChainEnabled);
             rule.Exit = new ExitProxy
             {
                 Name = name.Text.Trim(), Type = type.SelectedIndex == 1 ? "http" : "socks5",
@@ -385,7 +386,11 @@ public class ChainView : SubPage
                 Shell.CloseDialog();
                 Render();
             }
-            catch (Exception ex) { Ui.ShowError(error, ex.Message); }
+            catch (Exception ex)
+            {
+                (rule.Exit, rule.Entries, state.Settings.Chains, state.Settings.ChainEnabled) = before;
+                Ui.ShowError(error, ex.Message);
+            }
         }
 
         var exitHeading = Ui.Text(L.T("出口代理"), 14, "Text", FontWeights.SemiBold);

@@ -14,7 +14,7 @@ namespace Calralio.Views
     internal static class Html
     {
         private static readonly Regex Token = new Regex(
-            "<!--.*?-->|<(/?)([a-zA-Z][a-zA-Z0-9]*)((?:[^>\"']|\"[^\"]*\"|'[^']*')*)>|[^<]+|<",
+            "<!--.*?-->|<[!?][^>]*>|<(/?)([a-zA-Z][a-zA-Z0-9]*)((?:[^>\"']|\"[^\"]*\"|'[^']*')*)>|[^<]+|<",
             RegexOptions.Compiled | RegexOptions.Singleline);
         private static readonly Regex Attr = new Regex(
             "([a-zA-Z-]+)\\s*=\\s*(?:\"([^\"]*)\"|'([^']*)'|([^\\s>]+))", RegexOptions.Compiled);
@@ -209,7 +209,7 @@ namespace Calralio.Views
                 foreach (Match m in Token.Matches(html))
                 {
                     string t = m.Value;
-                    if (t.StartsWith("<!--")) continue;
+                    if (t.StartsWith("<!") || t.StartsWith("<?")) continue;
                     if (!m.Groups[2].Success) { if (hidden == 0) Text(t == "<" ? "<" : WebUtility.HtmlDecode(t)); continue; }
                     string name = m.Groups[2].Value.ToLowerInvariant();
                     bool closing = m.Groups[1].Value == "/";

@@ -61,7 +61,7 @@ namespace Calralio.Views
             poll.Tick += delegate
             {
                 tries++;
-                if (tries > 180) poll.Stop();
+                poll.Stop();   // Load starts it again, so a slow reply is not polled twice
                 Load(force: true);
             };
             Unloaded += delegate { poll.Stop(); };
@@ -87,7 +87,7 @@ namespace Calralio.Views
             if (before != null && orders != null && orders.Any(o => o.Paid && o.Period != "deposit"
                 && before.Any(b => b.TradeNo == o.TradeNo && !b.Paid)))
                 Shell.AfterPlanChange();
-            if (Waiting && IsLoaded) poll.Start(); else poll.Stop();
+            if (Waiting && IsLoaded && tries <= 180) poll.Start(); else poll.Stop();
             Render();
         }
 
@@ -221,7 +221,7 @@ namespace Calralio.Views
             this.closed = closed;
             dialog = closed != null;
             order = known;
-            poll.Tick += delegate { tries++; if (tries > 180) poll.Stop(); Load(); };
+            poll.Tick += delegate { tries++; poll.Stop(); Load(); };
             Unloaded += delegate { poll.Stop(); closed?.Invoke(); };
             Loaded += delegate { if (order != null && (order.Pending || order.Status == 1)) poll.Start(); };
             Render();
@@ -250,7 +250,7 @@ namespace Calralio.Views
             // The list's badges are stale as soon as an order is paid or closed here.
             if (before != null && order != null && before.Status != order.Status)
                 shell.Forget("orders");
-            if (order != null && (order.Pending || order.Status == 1) && IsLoaded) poll.Start();
+            if (order != null && (order.Pending || order.Status == 1) && IsLoaded && tries <= 180) poll.Start();
             else poll.Stop();
             Render();
         }

@@ -148,9 +148,10 @@ namespace Calralio.Views
             {
                 var del = Ui.Link(Calralio.I18n.L.T("删除规则"), async (_, _) =>
                 {
+                    var kept = state.Settings.CustomRules;
                     state.Settings.CustomRules = state.Settings.CustomRules.Where(r => r.Id != rule.Id).ToArray();
                     try { await AdvancedStore.SaveAsync(Shell, state.Settings); Shell.CloseDialog(); Load(); }
-                    catch (Exception ex) { Ui.ShowError(error, ex.Message); }
+                    catch (Exception ex) { state.Settings.CustomRules = kept; Ui.ShowError(error, ex.Message); }
                 });
                 del.SetResourceReference(Control.ForegroundProperty, "Danger");
                 actions.Children.Insert(0, del);
@@ -160,6 +161,7 @@ namespace Calralio.Views
             {
                 var v = value.Text.Trim();
                 if (v.Length == 0) { Ui.ShowError(error, Calralio.I18n.L.T("规则内容不能为空")); return; }
+                var before = (rule.Type, rule.Target, rule.Value, state.Settings.CustomRules);
                 rule.Type = types[type.SelectedIndex].Value;
                 rule.Target = targets[target.SelectedIndex].Value;
                 rule.Value = v;
@@ -168,7 +170,7 @@ namespace Calralio.Views
                 if (i >= 0) list[i] = rule; else list.Add(rule);
                 state.Settings.CustomRules = list.ToArray();
                 try { await AdvancedStore.SaveAsync(Shell, state.Settings); Shell.CloseDialog(); Load(); }
-                catch (Exception ex) { Ui.ShowError(error, ex.Message); }
+                catch (Exception ex) { (rule.Type, rule.Target, rule.Value, state.Settings.CustomRules) = before; Ui.ShowError(error, ex.Message); }
             };
             actions.Margin = new Thickness(0, 18, 0, 0);
             panel.Children.Add(actions);

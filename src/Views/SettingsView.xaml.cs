@@ -34,7 +34,7 @@ namespace Calralio.Views
                 var a = await AdvancedStore.LoadAsync(shell);
                 if (!savingLan) adv = a;
             }
-            catch { }
+            catch (Exception e) { shell.ShowToast(e.Message); }
             finally { loadingAdv = false; }
             RenderAdvanced();
         }
@@ -107,12 +107,13 @@ namespace Calralio.Views
                     return;
                 }
             }
+            var (oldShare, oldPort) = (s.LanShare, s.LanPort);
             s.LanShare = share;
             s.LanPort = port;
             RenderAdvanced();               // 先让界面跟上：开关不等到写盘
             savingLan = true;
             try { await AdvancedStore.SaveAsync(shell, s); }
-            catch (Exception e) { shell.ShowToast(e.Message); }
+            catch (Exception e) { (s.LanShare, s.LanPort) = (oldShare, oldPort); RenderAdvanced(); shell.ShowToast(e.Message); }
             finally { savingLan = false; }
         }
 
