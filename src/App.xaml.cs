@@ -84,7 +84,7 @@ namespace Calralio
             };
             AppDomain.CurrentDomain.UnhandledException += (_, ev) =>
                 ReportCrash(ev.ExceptionObject as Exception, fatal: true);
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, ev) =>
+            TaskScheduler.UnobservedTaskException += (_, ev) =>
             {
                 GuiLog.Error("未处理的后台异常：" + GuiLog.Brief(ev.Exception));
                 // Marked observed so the runtime does not escalate it after it has been logged.
@@ -179,8 +179,8 @@ namespace Calralio
             Shutdown();
         }
 
-        private static System.Threading.EventWaitHandle SignalEvent(string tenant, string name)
-            => new(false, System.Threading.EventResetMode.AutoReset, "Local\\Calralio-" + tenant + "-" + name);
+        private static EventWaitHandle SignalEvent(string tenant, string name)
+            => new(false, EventResetMode.AutoReset, "Local\\Calralio-" + tenant + "-" + name);
 
         /// <summary>
         /// Sets the named event the first instance waits on; this process's handle is closed right
@@ -200,11 +200,11 @@ namespace Calralio
             var events = new[] { SignalEvent(tenant, "show"), SignalEvent(tenant, "quit") };
             // A background thread, so the blocking wait never holds up the UI and does not keep
             // the process alive at shutdown.
-            new System.Threading.Thread(() =>
+            new Thread(() =>
             {
                 for (;;)
                 {
-                    var which = System.Threading.WaitHandle.WaitAny(events);
+                    var which = WaitHandle.WaitAny(events);
                     // The action is marshalled to the UI thread; show can repeat any number of
                     // times, while the loop ends after a quit.
                     Dispatcher.BeginInvoke(() =>

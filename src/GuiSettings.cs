@@ -46,8 +46,8 @@ namespace Calralio
             foreach (var candidate in new[] { DownloadUrl, Website })
             {
                 var s = candidate?.Trim();
-                if (System.Uri.TryCreate(s, System.UriKind.Absolute, out var u)
-                    && (u.Scheme == System.Uri.UriSchemeHttps || u.Scheme == System.Uri.UriSchemeHttp))
+                if (Uri.TryCreate(s, UriKind.Absolute, out var u)
+                    && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeHttp))
                 {
                     return u.AbsoluteUri;
                 }
