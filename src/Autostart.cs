@@ -19,7 +19,7 @@ namespace Calralio
         private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         /// Flag that marks a launch as unattended, so it boots in the tray instead of opening the
-        /// window on the user's screen at every login. Kept in sync with app.xaml.cs.
+        /// window on the user's screen at every login. App.xaml.cs reads it at start.
         public const string Argument = "--autostart";
 
         private static string Name(string tenantId) => "Calralio-" + tenantId;
