@@ -457,8 +457,8 @@ namespace Calralio.Core
             // before and after WithConversation maps to the same file.
             var hash = url.IndexOf('#');
             var body = hash < 0 ? url : url.Substring(0, hash);
-            var ready = body.IndexOf("&cw_conversation=", StringComparison.Ordinal);
-            if (ready >= 0) body = body.Substring(0, ready);
+            var conversationAt = body.IndexOf("&cw_conversation=", StringComparison.Ordinal);
+            if (conversationAt >= 0) body = body.Substring(0, conversationAt);
             using (var sha = SHA256.Create())
             {
                 // First 16 hex digits of SHA-256, lowercased, giving chatwoot-<16 hex>.dat;
