@@ -1,7 +1,7 @@
 /*
  * Part of the stand-in core (see Program.cs): the JSON shapes it reads and writes. The DataMember
  * names are those of the client's data classes (src/Core/Bridge.cs, src/I18n/Calralio.cs,
- * src/Core/LocalApi.cs, src/Core/StatusPanel.cs, src/Core/StrategyDto.cs); Data is the shape of
+ * src/Core/LocalApi.cs, src/Core/Records.cs, src/Core/StrategyDto.cs); Data is the shape of
  * data.json.
  */
 using System.Collections.Generic;
