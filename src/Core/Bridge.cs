@@ -559,7 +559,7 @@ namespace Calralio.Core
                 // them through Uri.EscapeDataString.
                 byte[] header = Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\n"
                     + "Host: core\r\nConnection: close\r\n"
-                    + "Content-Language: " + I18n.L.Panel + "\r\n"
+                    + "Content-Language: " + I18n.L.Locale + "\r\n"
                     + "Content-Type: application/json\r\n"
                     + "Content-Length: " + payload.Length + "\r\n\r\n");
                 await pipe.WriteAsync(header, 0, header.Length).ConfigureAwait(false);

@@ -86,7 +86,7 @@ namespace Calralio.I18n
         };
 
         /// <summary>当前界面语言对应的区域名。</summary>
-        public static string Panel { get {
+        public static string Locale { get {
             // Simplified Chinese and anything unlisted map to zh-CN, so the result is never null.
             return Current switch
             {
