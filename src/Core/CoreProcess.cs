@@ -481,10 +481,9 @@ namespace Calralio.Core {
             // so there is nothing to capture.
             var crash = elevated ? null : new CrashText(); // 管理员运行的核心读不到输出
             Process proc;
-            string sid = Calralio.Core.CoreClient.UserSid;
             // The core receives this process's id and the SID from CoreClient.UserSid on its
             // command line.
-            string args = "-parent " + Process.GetCurrentProcess().Id + " -user " + sid;
+            string args = "-parent " + Process.GetCurrentProcess().Id + " -user " + CoreClient.UserSid;
             var stderr = new Queue<string>(); // 核心标准错误的最后几行
             // Reads the queue under its lock because the ErrorDataReceived handler fills it from
             // another thread.
