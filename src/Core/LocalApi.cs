@@ -249,14 +249,14 @@ namespace Calralio.Core
         {
             // Reads one byte at p and moves p past the whole length field. For example, 0x82 0x01
             // 0x0A is a two-byte long form giving 0x010A = 266.
-            int b = d[(p)++];
+            int b = d[p++];
             if (b < 0x80) return b;                              // 短式
             int n = b & 0x7f;
             // The indefinite form (zero length bytes) and more than three length bytes are
             // rejected, which also keeps v within int range.
             if (n == 0 || n > 3) throw new FormatException("length");
             int v = 0;
-            while (n-- > 0) v = (v << 8) | d[(p)++];
+            while (n-- > 0) v = (v << 8) | d[p++];
             return v;
         }
         /// <summary>
@@ -264,7 +264,7 @@ namespace Calralio.Core
         /// the next read is its first child. It also checks that the declared length fits in the
         /// buffer.
         /// </summary>
-        static void Enter(byte[] d, ref int p) { if (d[(p)++] != 0x30) throw new FormatException("not a SEQUENCE"); if (Length(d, ref p) > d.Length - p) throw new FormatException("truncated"); }
+        static void Enter(byte[] d, ref int p) { if (d[p++] != 0x30) throw new FormatException("not a SEQUENCE"); if (Length(d, ref p) > d.Length - p) throw new FormatException("truncated"); }
         /// <summary>
         /// Skip jumps over one complete element of any tag: one tag byte, then the length field,
         /// then the content.
@@ -285,7 +285,7 @@ namespace Calralio.Core
             // start marks the SPKI tag byte, so the hash covers the tag, length and contents of
             // the whole structure.
             int start = p; Skip(der, ref p);
-            using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+            using (SHA256 sha = SHA256.Create())
                 return Convert.ToBase64String(sha.ComputeHash(der, start, p - start));
         }
         /// <summary>证书的公钥钉在名单里才算匹配；解析失败或名单为空都不匹配。</summary>
