@@ -340,7 +340,7 @@ namespace Calralio.Core
                 {
                     // A null info returns without touching the file. Only a non-web URL from the
                     // panel deletes it.
-                    if (info != null && System.IO.File.Exists(path)) System.IO.File.Delete(path);
+                    if (info != null && File.Exists(path)) File.Delete(path);
                     return;
                 }
                 // Key falls back to the URL when empty, and missing host or pin lists are stored
@@ -363,7 +363,7 @@ namespace Calralio.Core
                 catch (CryptographicException) { }   // 读不出的旧缓存照样覆盖
                 if (old != null && Equal(old, plain)) return;
                 // The tenant folder is created only when a write is actually needed.
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllBytes(path, enc);
             }
             catch { /* 写不成就算了 — 读不出时退回打包的那份 */ }
@@ -383,7 +383,7 @@ namespace Calralio.Core
             try
             {
                 string path = PathFor(tenantId);
-                if (System.IO.File.Exists(path))
+                if (File.Exists(path))
                 {
                     byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(tenantId), DataProtectionScope.CurrentUser);
                     using (MemoryStream ms = new MemoryStream(plain))
