@@ -326,7 +326,7 @@ namespace Calralio.Core
                 Array.Copy(response, start, plain, 0, plain.Length);
                 return plain;
             }
-            var body = new System.IO.MemoryStream();
+            var body = new MemoryStream();
             // Each chunk is a hex size line, CRLF, the data, then CRLF. For
             // "5\r\nhello\r\n0\r\n\r\n", the first pass reads size 5, copies "hello" and skips its
             // trailing CRLF. The next pass reads 0 and stops. Extensions after ';' are dropped,
@@ -401,7 +401,7 @@ namespace Calralio.Core
                 }
             }
             catch (TimeoutException) { return false; }
-            catch (System.IO.IOException) { return false; }
+            catch (IOException) { return false; }
         }
 
         /// <summary>
@@ -569,7 +569,7 @@ namespace Calralio.Core
                 // Reads until the service closes its end of the pipe.
                 await pipe.CopyToAsync(buffer).ConfigureAwait(false);
             }
-            catch (System.IO.IOException e)
+            catch (IOException e)
             {
                 // The request may already have run in the core.
                 throw new CoreGoneException("与核心的通信中断（" + what + "，已收到 "
