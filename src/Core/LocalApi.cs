@@ -14,7 +14,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
 
 namespace Calralio.Core
 {
