@@ -94,9 +94,9 @@ namespace Calralio.Views
                     await action();
                     shell.CloseDialog();
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
-                    error.Text = e1.Message;
+                    error.Text = ex.Message;
                     error.Visibility = Visibility.Visible;
                 }
                 finally
@@ -173,8 +173,7 @@ namespace Calralio.Views
                 DockPanel.SetDock(mark, Dock.Right);
                 line.Children.Add(mark);
                 StackPanel items = new StackPanel();
-                TextBlock title1 = new TextBlock { Text = name, Style = (Style)Application.Current.FindResource("RowTitle") };
-                items.Children.Add(title1);
+                items.Children.Add(new TextBlock { Text = name, Style = (Style)Application.Current.FindResource("RowTitle") });
                 if (!string.IsNullOrEmpty(text))
                 {
                     items.Children.Add(new TextBlock
@@ -221,9 +220,9 @@ namespace Calralio.Views
                     shell.CloseDialog();
                     shell.ShowToast(L.T("密码已修改"));
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
-                    Fail(e1.Message);
+                    Fail(ex.Message);
                 }
                 finally
                 {
