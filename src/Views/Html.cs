@@ -78,7 +78,7 @@ namespace Calralio.Views
             {
                 if (i > 0) target.Inlines.Add(new LineBreak());
                 foreach (KeyValuePair<string, bool> part in Emoji.Split(lines[i]))
-                    target.Inlines.Add(part.Value ? EmojiImage(part.Key, target.FontSize, color) ?? (Inline)new Run(part.Key)
+                    target.Inlines.Add(part.Value ? EmojiImage(part.Key, target.FontSize, color) ?? new Run(part.Key)
                                                   : new Run(part.Key));
             }
         }
@@ -296,8 +296,8 @@ namespace Calralio.Views
                         if (closed.ChipBox != null && closed.Chip.Inlines.Count > 0)
                         {
                             // trim trailing whitespace inside the chip
-                            Run crt = closed.Chip.Inlines.LastInline as Run;
-                            if (crt != null) crt.Text = crt.Text.TrimEnd();
+                            Run last = closed.Chip.Inlines.LastInline as Run;
+                            if (last != null) last.Text = last.Text.TrimEnd();
                             Ensure(); cur.LineStackingStrategy = LineStackingStrategy.MaxHeight;
                             cur.Inlines.Add(new InlineUIContainer(closed.ChipBox) { BaselineAlignment = BaselineAlignment.Center });
                         }
@@ -588,8 +588,8 @@ namespace Calralio.Views
                                 s.LineHeight = Math.Max(1, Math.Min(3, n));
                             else
                             {
-                                double len2 = Length(v, s.Size);
-                                if (len2 > 0) s.LineHeight = Math.Max(1, Math.Min(3, len2 / s.Size));
+                                double height = Length(v, s.Size);
+                                if (height > 0) s.LineHeight = Math.Max(1, Math.Min(3, height / s.Size));
                             }
                             break;
                     }
