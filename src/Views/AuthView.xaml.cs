@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -249,7 +248,7 @@ public partial class AuthView : UserControl
     {
         ForgotEmail.Text = LoginEmail.Text;
         Show(ForgotPanel);
-        (ForgotEmail.Text.Length == 0 ? ForgotEmail : (Control)ForgotCode).Focus();
+        (ForgotEmail.Text.Length == 0 ? ForgotEmail : ForgotCode).Focus();
     }
 
     async void ForgotSendCode_Click(object sender, RoutedEventArgs e)

@@ -38,7 +38,7 @@ namespace Calralio.Views
             try
             {
                 if (Application.Current?.MainWindow is Window w)
-                    dpi = System.Windows.Media.VisualTreeHelper.GetDpi((Visual)w).DpiScaleX;
+                    dpi = System.Windows.Media.VisualTreeHelper.GetDpi(w).DpiScaleX;
             }
             catch (Exception) { }
 
