@@ -4,10 +4,9 @@ using Calralio.I18n;
 
 namespace Calralio.Views
 {
-#pragma warning disable SA1600
     internal static class Format
     {
-		public static string Gb(long bytes)
+        public static string Gb(long bytes)
         {
             double gb = bytes / 1.073741824e+09;
             return gb.ToString(bytes >= 107374182400L ? "0" : "0.0");
@@ -84,5 +83,4 @@ namespace Calralio.Views
             {"socks","SOCKS5"},{"http","HTTP"},
         };
     }
-#pragma warning restore SA1600
-	}
+}
