@@ -47,7 +47,7 @@ namespace Calralio.Core {
         // 上一次退出是不是核心自己崩溃（退出码 2），见 core-crash.log。
         internal static volatile bool LastExitCrashed;
 
-        // 最近一次核心崩溃时找到的其他软件（或它的组件，见 Injected.cs）。
+        // 最近一次核心崩溃时找到的其他软件（或它的组件，见 GuiLog.cs 的 Injected）。
         static volatile string crashCulprit;
 
         // culprit 是不是从崩溃地址解出来的。
