@@ -353,7 +353,7 @@ namespace Calralio.Views
             var row = 0;
             Row(new[] { L.T("日期"), L.T("上传 (GB)"), L.T("下载 (GB)"), L.T("用量 (GB)") }, true);
             foreach (var day in days.Take(31))
-                Row(new[] { day.Date.Replace('-', '/'), G(day.Up), G(day.Down), G(day.Up + day.Down) }, false);
+                Row(new[] { day.Date.Replace('-', '/'), Gigabytes(day.Up), Gigabytes(day.Down), Gigabytes(day.Up + day.Down) }, false);
 
             var month = Format.Now.LocalDateTime.ToString("yyyy-MM");
             long total = days.Where(d => d.Date.StartsWith(month)).Sum(d => d.Up + d.Down);
@@ -363,7 +363,7 @@ namespace Calralio.Views
             var title = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
             title.Children.Add(refresh);
             title.Children.Add(Ui.Text(L.T("每日流量明细"), 15, weight: FontWeights.SemiBold));
-            var detail = Ui.Stack(title, table, Ui.Divider(8, 12), Ui.KeyValue(L.T("本月合计"), G(total) + " GB", "Text", 16d, FontWeights.SemiBold));
+            var detail = Ui.Stack(title, table, Ui.Divider(8, 12), Ui.KeyValue(L.T("本月合计"), Gigabytes(total) + " GB", "Text", 16d, FontWeights.SemiBold));
             left.Children.Add(Ui.Card(detail));
 
             void Row(string[] cells, bool header, bool strong = false)
@@ -424,6 +424,6 @@ namespace Calralio.Views
             if (e.WidthChanged && (e.PreviousSize.Width >= TwoColumns) != (e.NewSize.Width >= TwoColumns)) Render();
         }
 
-        internal static string G(long bytes) { return (bytes / 1073741824.0).ToString("0.00"); }
+        internal static string Gigabytes(long bytes) { return (bytes / 1073741824.0).ToString("0.00"); }
     }
 }
