@@ -52,9 +52,9 @@ namespace Calralio.Views
                     shell.CloseDialog();
                     shell.Push(new CashierView(shell, order.TradeNo, -1L, false));
                 }
-                catch (Exception error)
+                catch (Exception ex)
                 {
-                    ShowError(error.Message);
+                    ShowError(ex.Message);
                     pay.Content = L.T("去支付");
                     pay.IsEnabled = cancel.IsEnabled = true;
                 }
@@ -76,8 +76,7 @@ namespace Calralio.Views
             foreach (var preset in Presets)
             {
                 var text = Format.Money(preset * 100L);
-                int value = preset;
-                RoutedEventHandler click = (s, e) => amount.Text = value.ToString(CultureInfo.InvariantCulture);
+                RoutedEventHandler click = (s, e) => amount.Text = preset.ToString(CultureInfo.InvariantCulture);
                 var chip = current == preset * 100L ? Ui.Primary(text, click) : Ui.Secondary(text, click);
                 chip.Margin = new Thickness(0, 0, 8, 8);
                 chips.Children.Add(chip);
