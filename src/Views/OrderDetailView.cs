@@ -108,11 +108,10 @@ namespace Calralio.Views
                 ("pending", pending > 0 ? T("待支付 · %d", pending) : T("待支付")),
                 ("paid", T("已付款")), ("closed", T("已关闭")) })
             {
-                var t = key;
                 var b = new RadioButton { Style = (Style)FindResource("Segment"), Content = label,
                     IsChecked = tab == key, GroupName = "orders-tab",
                     Width = double.NaN, Padding = new Thickness(14, 0, 14, 0) }; // automatic Width + padding
-                b.Checked += delegate { tab = t; Render(); };
+                b.Checked += delegate { tab = key; Render(); };
                 bar.Children.Add(b);
             }
             var host = new Border { Style = (Style)FindResource("SegmentHost"), Child = bar,
