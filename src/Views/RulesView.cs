@@ -67,9 +67,9 @@ namespace Calralio.Views
             foreach (var line in rules.Default)
             {
                 if (++n > 1) list.Children.Add(Ui.Divider());
-                var p = line.Type == "MATCH" ? Calralio.I18n.L.T("其他流量") : line.Value;
-                var t = line.Supported ? AdvancedStore.TargetText(line.Target) : Calralio.I18n.L.T("不支持，已跳过");
-                var row = Line(n, p, line.Type, t, false);
+                var value = line.Type == "MATCH" ? Calralio.I18n.L.T("其他流量") : line.Value;
+                var target = line.Supported ? AdvancedStore.TargetText(line.Target) : Calralio.I18n.L.T("不支持，已跳过");
+                var row = Line(n, value, line.Type, target, false);
                 row.Margin = new Thickness(0, 8, 0, 8);
                 if (!line.Supported) row.Opacity = 0.55;
                 list.Children.Add(row);
