@@ -292,16 +292,16 @@ namespace Calralio.Views
                 left.Children.Add(Ui.Muted(T("付款已收到，正在开通套餐…"), 12, true));
             head.Children.Add(left);
 
-            var panelChildren = Ui.Stack(head, Ui.Divider(0, 14));
-            panelChildren.Children.Add(Ui.KeyValue(T("订单编号"), o.TradeNo, "Text", 13));
-            panelChildren.Children.Add(Ui.KeyValue(T("创建时间"), Format.DateTime(o.CreatedAt), "Text", 13));
-            if (!string.IsNullOrEmpty(o.PeriodLabel)) panelChildren.Children.Add(Ui.KeyValue(T("付款周期"), T(o.PeriodLabel), "Text", 13));
-            if (o.Discount > 0) panelChildren.Children.Add(Ui.KeyValue(T("优惠抵扣"), "− " + Format.Money(o.Discount), "Good", 13));
-            if (o.Balance > 0) panelChildren.Children.Add(Ui.KeyValue(T("余额抵扣"), "− " + Format.Money(o.Balance), "Good", 13));
-            if (o.Surplus > 0) panelChildren.Children.Add(Ui.KeyValue(T("旧套餐折抵"), "− " + Format.Money(o.Surplus), "Good", 13));
-            if (o.Handling > 0) panelChildren.Children.Add(Ui.KeyValue(T("手续费"), Format.Money(o.Handling), "Text", 13));
-            if (o.Refund > 0) panelChildren.Children.Add(Ui.KeyValue(T("已退款"), Format.Money(o.Refund), "Text", 13));
-            if (o.Status != 2) panelChildren.Children.Add(Ui.KeyValue(
+            var details = Ui.Stack(head, Ui.Divider(0, 14));
+            details.Children.Add(Ui.KeyValue(T("订单编号"), o.TradeNo, "Text", 13));
+            details.Children.Add(Ui.KeyValue(T("创建时间"), Format.DateTime(o.CreatedAt), "Text", 13));
+            if (!string.IsNullOrEmpty(o.PeriodLabel)) details.Children.Add(Ui.KeyValue(T("付款周期"), T(o.PeriodLabel), "Text", 13));
+            if (o.Discount > 0) details.Children.Add(Ui.KeyValue(T("优惠抵扣"), "− " + Format.Money(o.Discount), "Good", 13));
+            if (o.Balance > 0) details.Children.Add(Ui.KeyValue(T("余额抵扣"), "− " + Format.Money(o.Balance), "Good", 13));
+            if (o.Surplus > 0) details.Children.Add(Ui.KeyValue(T("旧套餐折抵"), "− " + Format.Money(o.Surplus), "Good", 13));
+            if (o.Handling > 0) details.Children.Add(Ui.KeyValue(T("手续费"), Format.Money(o.Handling), "Text", 13));
+            if (o.Refund > 0) details.Children.Add(Ui.KeyValue(T("已退款"), Format.Money(o.Refund), "Text", 13));
+            if (o.Status != 2) details.Children.Add(Ui.KeyValue(
                 o.Pending ? T("待支付") : T("实付"), Format.Money(o.Total), "Text", 14, FontWeights.SemiBold));
             if (o.Pending)
             {
@@ -329,10 +329,10 @@ namespace Calralio.Views
                 });
                 cancel.Height = 42; cancel.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                 row.Children.Add(cancel);
-                panelChildren.Children.Add(row);
+                details.Children.Add(row);
             }
-            if (dialog) Children.Add(panelChildren);
-            else Children.Add(Ui.Card(panelChildren, 24, 22));
+            if (dialog) Children.Add(details);
+            else Children.Add(Ui.Card(details, 24, 22));
         }
     }
 }
