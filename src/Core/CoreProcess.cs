@@ -31,7 +31,7 @@ namespace Calralio.Core {
         /// Win32 error code raised by Process.Start when the user declines the elevation prompt;
         /// StartAsync matches it to report a cancellation instead of a block.
         /// </summary>
-        const int ErrorCancelled = 1223;
+        internal const int ErrorCancelled = 1223;
 
         // 最近一次主动退出的时间；20 秒后不再算作「正在退出」。
         static long quitTicks;

@@ -77,7 +77,7 @@ namespace Calralio.Views
                     {
                         Process.Start(new ProcessStartInfo(info.Path, "/S") { UseShellExecute = true, Verb = "runas" });
                     }
-                    catch (Win32Exception w) when (w.NativeErrorCode == 1223)
+                    catch (Win32Exception w) when (w.NativeErrorCode == CoreProcess.ErrorCancelled)
                     {
                         throw new Exception(L.T("需要管理员授权才能安装更新"));
                     }
