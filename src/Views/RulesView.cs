@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Calralio.Core;
 using Calralio.Controls;
+using Calralio.I18n;
 
 namespace Calralio.Views
 {
@@ -14,9 +15,9 @@ namespace Calralio.Views
         private RulesInfo rules;
         private readonly Button add;
 
-        public RulesView(MainWindow shell) : base(shell, Calralio.I18n.L.T("路由规则"), Calralio.I18n.L.T("自定义规则优先匹配，仅在规则模式下生效"))
+        public RulesView(MainWindow shell) : base(shell, L.T("路由规则"), L.T("自定义规则优先匹配，仅在规则模式下生效"))
         {
-            add = Ui.Primary(Calralio.I18n.L.T("添加规则"), (_, _) => Edit(null));
+            add = Ui.Primary(L.T("添加规则"), (_, _) => Edit(null));
             add.Height = 36;
             Load();
         }
@@ -43,10 +44,10 @@ namespace Calralio.Views
             DockPanel.SetDock(add, Dock.Right);
             add.VerticalAlignment = VerticalAlignment.Center;
             head.Children.Add(add);
-            head.Children.Add(new TextBlock { Text = Calralio.I18n.L.T("自定义规则") + "  " + custom.Length, Style = (Style)FindResource("SectionHeading"), Margin = new Thickness(0), VerticalAlignment = VerticalAlignment.Center });
+            head.Children.Add(new TextBlock { Text = L.T("自定义规则") + "  " + custom.Length, Style = (Style)FindResource("SectionHeading"), Margin = new Thickness(0), VerticalAlignment = VerticalAlignment.Center });
             Body.Children.Add(head);
 
-            if (custom.Length == 0) Body.Children.Add(Ui.Empty("IconGrid", Calralio.I18n.L.T("还没有自定义规则"), Calralio.I18n.L.T("例如让某个网站直连，或屏蔽广告域名。")));
+            if (custom.Length == 0) Body.Children.Add(Ui.Empty("IconGrid", L.T("还没有自定义规则"), L.T("例如让某个网站直连，或屏蔽广告域名。")));
             else
             {
                 var rows = new StackPanel();
@@ -61,22 +62,22 @@ namespace Calralio.Views
                 Body.Children.Add(new Border { Style = (Style)FindResource("Card"), Child = rows, ClipToBounds = true });
             }
 
-            Body.Children.Add(new TextBlock { Text = Calralio.I18n.L.T((rules.Builtin ? Calralio.I18n.L.T("默认规则（国内直连）") : Calralio.I18n.L.T("默认规则"))) + "  " + rules.Default.Length, Style = (Style)FindResource("SectionHeading"), Margin = new Thickness(2, 22, 0, 10) });
+            Body.Children.Add(new TextBlock { Text = L.T((rules.Builtin ? L.T("默认规则（国内直连）") : L.T("默认规则"))) + "  " + rules.Default.Length, Style = (Style)FindResource("SectionHeading"), Margin = new Thickness(2, 22, 0, 10) });
             var list = new StackPanel { Margin = new Thickness(16, 6, 16, 6) };
             var n = 0;
             foreach (var line in rules.Default)
             {
                 if (++n > 1) list.Children.Add(Ui.Divider());
-                var value = line.Type == "MATCH" ? Calralio.I18n.L.T("其他流量") : line.Value;
-                var target = line.Supported ? AdvancedStore.TargetText(line.Target) : Calralio.I18n.L.T("不支持，已跳过");
+                var value = line.Type == "MATCH" ? L.T("其他流量") : line.Value;
+                var target = line.Supported ? AdvancedStore.TargetText(line.Target) : L.T("不支持，已跳过");
                 var row = Line(n, value, line.Type, target, false);
                 row.Margin = new Thickness(0, 8, 0, 8);
                 if (!line.Supported) row.Opacity = 0.55;
                 list.Children.Add(row);
-                if (n >= 300) { list.Children.Add(Ui.Muted(Calralio.I18n.L.T("仅显示前 300 条"), 12, true)); break; }
+                if (n >= 300) { list.Children.Add(Ui.Muted(L.T("仅显示前 300 条"), 12, true)); break; }
             }
             Body.Children.Add(new Border { Style = (Style)FindResource("Card"), Child = list });
-            var note = Ui.Muted(Calralio.I18n.L.T("默认规则只读，未命中自定义规则时按顺序匹配。"), 12, true);
+            var note = Ui.Muted(L.T("默认规则只读，未命中自定义规则时按顺序匹配。"), 12, true);
             note.Margin = new Thickness(2, 10, 0, 0);
             Body.Children.Add(note);
         }
@@ -95,7 +96,7 @@ namespace Calralio.Views
                 DockPanel.SetDock(ch, Dock.Right);
                 row.Children.Add(ch);
             }
-            var kind = Ui.Text(target, 12, target == Calralio.I18n.L.T("拒绝访问") ? "Danger" : (target == Calralio.I18n.L.T("直连") ? "Good" : "Link"), null);
+            var kind = Ui.Text(target, 12, target == L.T("拒绝访问") ? "Danger" : (target == L.T("直连") ? "Good" : "Link"), null);
             kind.Width = 90;
             kind.TextAlignment = TextAlignment.Right;
             DockPanel.SetDock(kind, Dock.Right);
@@ -115,38 +116,38 @@ namespace Calralio.Views
             rule ??= new CustomRule { Id = Guid.NewGuid().ToString("N"), Type = "DOMAIN-SUFFIX", Target = "direct", Value = "" };
             (string Value, string Label)[] types =
             {
-                ("DOMAIN-SUFFIX", Calralio.I18n.L.T("域名后缀（含子域名）")),
-                ("DOMAIN", Calralio.I18n.L.T("完整域名")),
-                ("IP-CIDR", Calralio.I18n.L.T("IP / 网段")),
+                ("DOMAIN-SUFFIX", L.T("域名后缀（含子域名）")),
+                ("DOMAIN", L.T("完整域名")),
+                ("IP-CIDR", L.T("IP / 网段")),
             };
             (string Value, string Label)[] targets =
             {
-                ("direct", Calralio.I18n.L.T("直连")),
-                ("proxy", Calralio.I18n.L.T("代理")),
-                ("block", Calralio.I18n.L.T("拒绝访问")),
+                ("direct", L.T("直连")),
+                ("proxy", L.T("代理")),
+                ("block", L.T("拒绝访问")),
             };
             var type = new ComboBox { Height = 40, FontSize = 13, VerticalContentAlignment = VerticalAlignment.Center };
-            foreach (var t in types) type.Items.Add(Calralio.I18n.L.T(t.Label));
+            foreach (var t in types) type.Items.Add(L.T(t.Label));
             type.SelectedIndex = Math.Max(0, Array.FindIndex(types, t => t.Value == rule.Type));
             var target = new ComboBox { Height = 40, FontSize = 13, VerticalContentAlignment = VerticalAlignment.Center };
-            foreach (var t in targets) target.Items.Add(Calralio.I18n.L.T(t.Label));
+            foreach (var t in targets) target.Items.Add(L.T(t.Label));
             target.SelectedIndex = Math.Max(0, Array.FindIndex(targets, t => t.Value == rule.Target));
-            var value = new TextBox { Text = rule.Value, Tag = Calralio.I18n.L.T("例如 example.com 或 192.168.1.0/24") };
+            var value = new TextBox { Text = rule.Value, Tag = L.T("例如 example.com 或 192.168.1.0/24") };
             var error = Ui.Error();
 
             var panel = Ui.Stack(
-                DialogParts.Title(isNew ? Calralio.I18n.L.T("添加规则") : Calralio.I18n.L.T("编辑规则")),
-                DialogParts.Label(Calralio.I18n.L.T("匹配方式")), type,
-                DialogParts.Label(Calralio.I18n.L.T("内容"), 14), value,
-                DialogParts.Label(Calralio.I18n.L.T("动作"), 14), target,
+                DialogParts.Title(isNew ? L.T("添加规则") : L.T("编辑规则")),
+                DialogParts.Label(L.T("匹配方式")), type,
+                DialogParts.Label(L.T("内容"), 14), value,
+                DialogParts.Label(L.T("动作"), 14), target,
                 error);
-            var save = DialogParts.Primary(Calralio.I18n.L.T("保存"));
-            var cancel = DialogParts.Secondary(Calralio.I18n.L.T("取消"));
+            var save = DialogParts.Primary(L.T("保存"));
+            var cancel = DialogParts.Secondary(L.T("取消"));
             cancel.Click += (_, _) => Shell.CloseDialog();
             var actions = DialogParts.Buttons(cancel, save);
             if (!isNew)
             {
-                var del = Ui.Link(Calralio.I18n.L.T("删除规则"), async (_, _) =>
+                var del = Ui.Link(L.T("删除规则"), async (_, _) =>
                 {
                     var kept = state.Settings.CustomRules;
                     state.Settings.CustomRules = state.Settings.CustomRules.Where(r => r.Id != rule.Id).ToArray();
@@ -160,7 +161,7 @@ namespace Calralio.Views
             save.Click += async (_, _) =>
             {
                 var v = value.Text.Trim();
-                if (v.Length == 0) { Ui.ShowError(error, Calralio.I18n.L.T("规则内容不能为空")); return; }
+                if (v.Length == 0) { Ui.ShowError(error, L.T("规则内容不能为空")); return; }
                 var before = (rule.Type, rule.Target, rule.Value, state.Settings.CustomRules);
                 rule.Type = types[type.SelectedIndex].Value;
                 rule.Target = targets[target.SelectedIndex].Value;
