@@ -251,12 +251,12 @@ namespace Calralio.Views
             // --- 居中：Logo / 名称 / 口号 / 版本
             // 透明底的 Logo 衬白底居中显示；不透明的 Logo 铺满圆角方块；没有 Logo 时用主题色
             var headLogo = new Border { Width = 72, Height = 72, CornerRadius = new CornerRadius(18), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, ClipToBounds = true, Margin = new Thickness(0, -14, 0, 0) };
-            if (shell.Logo is BitmapSource ls && !LogoShape.Opaque(ls))
+            if (shell.Logo is BitmapSource transparent && !LogoShape.Opaque(transparent))
             {
                 headLogo.Background = System.Windows.Media.Brushes.White;
-                headLogo.Child = new System.Windows.Controls.Image { Source = ls, Stretch = Stretch.Uniform, Margin = new Thickness(9) };
+                headLogo.Child = new System.Windows.Controls.Image { Source = transparent, Stretch = Stretch.Uniform, Margin = new Thickness(9) };
             }
-            else if (shell.Logo is BitmapSource rl) headLogo.Background = new ImageBrush(rl) { Stretch = Stretch.UniformToFill };
+            else if (shell.Logo is BitmapSource opaque) headLogo.Background = new ImageBrush(opaque) { Stretch = Stretch.UniformToFill };
             else headLogo.SetResourceReference(BackgroundProperty, "Accent");
             body.Children.Add(headLogo);
             var appName = shell.Hello?.AppName ?? "Calralio";
