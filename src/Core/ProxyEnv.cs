@@ -426,9 +426,9 @@ namespace Calralio.Core
                 r.Add(new KeyValuePair<string, Kind>(Path.Combine(home, rc), Kind.Shell));
             // With no documents folder, PowerShell profiles are left out.
             if (!string.IsNullOrEmpty(documents))
-                foreach (string io in new[] { "WindowsPowerShell", "PowerShell" })
-                    foreach (string d in new[] { "profile.ps1", "Microsoft.PowerShell_profile.ps1", "Microsoft.VSCode_profile.ps1" })
-                        r.Add(new KeyValuePair<string, Kind>(Path.Combine(documents, io, d), Kind.PowerShell));
+                foreach (string folder in new[] { "WindowsPowerShell", "PowerShell" })
+                    foreach (string profile in new[] { "profile.ps1", "Microsoft.PowerShell_profile.ps1", "Microsoft.VSCode_profile.ps1" })
+                        r.Add(new KeyValuePair<string, Kind>(Path.Combine(documents, folder, profile), Kind.PowerShell));
             return r;
         }
 
@@ -466,12 +466,12 @@ namespace Calralio.Core
             catch (ArgumentException)
             {
                 // Encoding.Default on .NET Framework is the system ANSI code page.
-                Encoding oem = Encoding.Default;
-                string d = oem.GetString(b);
+                Encoding ansi = Encoding.Default;
+                string d = ansi.GetString(b);
                 // If the decoded text does not encode back to identical bytes, rewriting would
                 // alter the file, so decoding fails and the file is skipped.
-                if (!oem.GetBytes(d).SequenceEqual(b)) return false;
-                text = d; enc = oem;
+                if (!ansi.GetBytes(d).SequenceEqual(b)) return false;
+                text = d; enc = ansi;
                 return true;
             }
         }
@@ -529,8 +529,8 @@ namespace Calralio.Core
             // endpoints count as alive.
             Func<string, int, bool> lookup = (h, p) =>
             {
-                bool live;
-                return !own.Contains(p) && result.TryGetValue(h + "|" + p, out live) && live;
+                bool isDead;
+                return !own.Contains(p) && result.TryGetValue(h + "|" + p, out isDead) && isDead;
             };
 
             var r = new Findings();
