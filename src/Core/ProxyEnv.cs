@@ -692,7 +692,7 @@ namespace Calralio.Core
                     if (removed > 0) { r.Lines += removed; r.Backups.Add(backup); } else File.Delete(backup);
                     // The broadcast runs only after at least one deletion and only when the caller
                     // allows it.
-                    if (removed > 0 & broadcast) Broadcast();
+                    if (removed > 0 && broadcast) Broadcast();
                 }
                 catch (Exception e) { r.Failed.Add("用户环境变量：" + (e is UnauthorizedAccessException || e is System.Security.SecurityException ? "没有权限" : e.Message)); }
             }
